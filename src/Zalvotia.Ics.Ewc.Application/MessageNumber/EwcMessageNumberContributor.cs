@@ -1,6 +1,7 @@
 using Zalvotia.Ics.Ewc.Clients;
 using Zalvotia.Ics.Ewc.Records;
 using Zalvotia.Ics.MessageNumber;
+using Microsoft.AspNetCore.Authorization;
 using System.Linq;
 using System.Threading.Tasks;
 using Volo.Abp.AutoMapper;

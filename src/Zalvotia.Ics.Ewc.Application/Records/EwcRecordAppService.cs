@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Zalvotia.Ics.DeviceHealth.Checker;
 using Zalvotia.Ics.Ewc.Clients;
 using Zalvotia.Ics.Ewc.Datas;
 using Zalvotia.Ics.Ewc.Records.Dtos;

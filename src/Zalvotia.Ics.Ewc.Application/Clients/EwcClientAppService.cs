@@ -16,7 +16,6 @@ using Volo.Abp.Data;
 using Volo.Abp.Domain.Entities;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.EventBus.Distributed;
-using Volo.Abp.EventBus.Local;
 using Volo.Abp.ObjectMapping;
 
 namespace Zalvotia.Ics.Ewc.Clients;

@@ -1,6 +1,5 @@
 using Zalvotia.Ics.DeviceHealth;
 using Zalvotia.Ics.Ewc.Clients;
-using Zalvotia.Ics.Ewc.Columns;
 using Zalvotia.Ics.Ewc.Datas;
 using Zalvotia.Ics.Ewc.Localization;
 using Zalvotia.Ics.Ewc.Records.Dtos;

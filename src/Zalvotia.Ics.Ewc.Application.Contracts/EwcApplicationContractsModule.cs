@@ -1,0 +1,8 @@
+using Volo.Abp.Modularity;
+
+namespace Zalvotia.Ics.Ewc;
+
+[DependsOn(typeof(EwcDomainSharedModule))]
+public class EwcApplicationContractsModule : AbpModule
+{
+}

@@ -1,0 +1,13 @@
+namespace Zalvotia.Ics.Ewc.Enum;
+
+public enum EwcNodeTypeEnum
+{
+    PM25,
+    PM10,
+    TSP,
+    Noise,
+    Temperature,
+    Humidity,
+    WindLevel,
+    WindSpeed
+}

@@ -1,0 +1,6 @@
+namespace Zalvotia.Ics.Ewc.Records.Etos;
+
+public class EwcRecordAlertEto : EwcRecordEto
+{
+    public string CloserName { get; set; }
+}
