@@ -33,7 +33,7 @@ namespace Volo.Abp.Application
         {
             context.Services.AddSingleton(typeof(IDistributedCache<,>), typeof(DistributedCache<,>));
             context.Services.Replace(ServiceDescriptor.Singleton<IStringLocalizerFactory, JsonStringLocalizerFactory>());
-            context.Services.AddAuthorizationCore();
+            context.Services.AddAuthorization();
             context.Services.Replace(ServiceDescriptor.Singleton<IAuthorizationPolicyProvider, PermissionPolicyProvider>());
         }
     }

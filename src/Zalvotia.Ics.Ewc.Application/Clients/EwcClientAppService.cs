@@ -97,6 +97,7 @@ public class EwcClientAppService : CrudAppService<
         return await MapToGetListOutputDtosAsync(list);
     }
 
+    [RemoteService(false)]
     public virtual async Task<List<EwcClientDto>> GetAllListAsync(Guid? tenantId)
     {
         using (CurrentTenant.Change(tenantId))
