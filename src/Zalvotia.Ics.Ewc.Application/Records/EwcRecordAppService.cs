@@ -119,7 +119,7 @@ public class
                 dto.WindLevel = items.Max(x => x.WindLevel);
                 dto.WindSpeed = items.Max(x => x.WindSpeed);
                 dto.WindDirection = last.WindDirection;
-                dto.Tsp = items.Max(x => x.Pm25);
+                dto.Tsp = items.Max(x => x.Tsp);
             }
 
             result.Add(dto);
