@@ -1,5 +1,4 @@
-// Stand-ins for the product's other modules that this module calls: MessageNumber (badges), DeviceHealth,
-// MessageCenter and Weather. They are other services; here each keeps only what this module hands it.
+// Stand-ins for the product's other modules that this module calls, each keeping only what it is handed.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -9,6 +8,7 @@ using Microsoft.Extensions.Logging;
 using Volo.Abp.Application.Services;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.Modularity;
+using BadgeInfo = Zalvotia.Ics.MessageNumber.MessageNumberInfo;
 
 namespace Zalvotia.Ics.MessageNumber
 {
@@ -31,7 +31,7 @@ namespace Zalvotia.Ics.MessageNumber
 
 namespace Zalvotia.Ics.MessageNumber.Toolbars
 {
-    public class MessageNumberInfo : Zalvotia.Ics.MessageNumber.MessageNumberInfo
+    public class MessageNumberInfo : BadgeInfo
     {
     }
 
@@ -40,7 +40,6 @@ namespace Zalvotia.Ics.MessageNumber.Toolbars
         Task<MessageNumberInfo> GetInfoAsync();
     }
 
-    // The badge list: what every registered contributor returns for the current user.
     public class MessageNumberAppService : IApplicationService, ITransientDependency
     {
         private readonly IEnumerable<IMessageNumberContributor> _contributors;
@@ -52,9 +51,9 @@ namespace Zalvotia.Ics.MessageNumber.Toolbars
             _appServiceContributors = appServiceContributors;
         }
 
-        public virtual async Task<List<Zalvotia.Ics.MessageNumber.MessageNumberInfo>> GetListAsync()
+        public virtual async Task<List<BadgeInfo>> GetListAsync()
         {
-            var infos = new List<Zalvotia.Ics.MessageNumber.MessageNumberInfo>();
+            var infos = new List<BadgeInfo>();
             foreach (var contributor in _contributors)
             {
                 infos.Add(await contributor.GetInfoAsync());
@@ -118,7 +117,6 @@ namespace Zalvotia.Ics.MessageCenter.Records.Etos
 
 namespace Zalvotia.Ics.Weather.Records.Dtos
 {
-    // Filled by the weather service in production.
     public class WeatherNowRecordDto
     {
         public double WindSpeed { get; set; }

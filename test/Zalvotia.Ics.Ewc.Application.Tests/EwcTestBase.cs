@@ -10,7 +10,11 @@ using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.Identity;
 using Volo.Abp.Modularity;
 using Xunit;
+using Zalvotia.Ics.Ewc.Clients;
+using Zalvotia.Ics.Ewc.Clients.Dtos;
 using Zalvotia.Ics.Ewc.EntityFrameworkCore;
+using Zalvotia.Ics.Ewc.Records;
+using Zalvotia.Ics.Ewc.Records.Dtos;
 
 namespace Zalvotia.Ics.Ewc;
 
@@ -26,49 +30,38 @@ public class EwcApplicationTestModule : AbpModule
 
 public class PublishedEvents : List<object>
 {
+    public Type FailOn { get; set; }
 }
 
-public class EventRecorder<TEvent> : IDistributedEventHandler<TEvent>
+public class EventRecorder<TEvent>(PublishedEvents events) : IDistributedEventHandler<TEvent>
 {
-    private readonly PublishedEvents _events;
-
-    public EventRecorder(PublishedEvents events)
-    {
-        _events = events;
-    }
-
     public Task HandleEventAsync(TEvent eventData)
     {
-        _events.Add(eventData);
-        return Task.CompletedTask;
+        events.Add(eventData);
+        return events.FailOn == typeof(TEvent) ? throw new InvalidOperationException("handler failed") : Task.CompletedTask;
     }
 }
 
-// Starts the modules as the host does, over an in-memory SQLite database of its own.
 public abstract class EwcTestBase : IAsyncLifetime
 {
     protected static readonly Guid CloserId = Guid.NewGuid();
-    private readonly SqliteConnection _connection;
+    protected const string AllPermissions = "Ewc.Default Ewc.PenWuSetting Ewc.EwcClient.Create Ewc.EwcClient.Update Ewc.EwcClient.Delete "
+        + "Ewc.EwcClientAlert.Create Ewc.EwcClientAlert.Update Ewc.EwcClientAlert.Delete Ewc.EwcRecordAlert Ewc.EwcRecordAlert.ViewAlert";
+    private readonly SqliteConnection _connection = new($"Data Source=ewc{Guid.NewGuid():N};Mode=Memory;Cache=Shared");
     private IAbpApplicationWithInternalServiceProvider _application;
     private IServiceScope _scope;
 
-    protected EwcTestBase()
-    {
-        _connection = new SqliteConnection($"Data Source=ewc{Guid.NewGuid():N};Mode=Memory;Cache=Shared");
-        _connection.Open();
-    }
-
     public async Task InitializeAsync()
     {
+        _connection.Open();
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
         {
             ["ConnectionStrings:Default"] = _connection.ConnectionString,
             ["Abp:Telemetry:IsEnabled"] = "false",
             ["Users:0:Id"] = CloserId.ToString(),
-            ["Users:0:UserName"] = "closer",
             ["Users:0:Name"] = "Closer"
         }).Build();
-        _application = await AbpApplicationFactory.CreateAsync<EwcApplicationTestModule>(options => options.Services.ReplaceConfiguration(configuration));
+        _application = await AbpApplicationFactory.CreateAsync<EwcApplicationTestModule>(o => o.Services.ReplaceConfiguration(configuration));
         await _application.InitializeAsync();
         _scope = _application.ServiceProvider.CreateScope();
     }
@@ -84,10 +77,24 @@ public abstract class EwcTestBase : IAsyncLifetime
     protected T Get<T>() => _scope.ServiceProvider.GetRequiredService<T>();
 
     protected PublishedEvents Events => Get<PublishedEvents>();
+    protected IEwcClientAppService Clients => Get<IEwcClientAppService>();
+    protected IEwcClientAlertAppService Alerts => Get<IEwcClientAlertAppService>();
+    protected IEwcRecordAppService Records => Get<IEwcRecordAppService>();
 
-    // Signs in a user who holds the given permissions, for the rest of the calling test.
-    protected static void Login(params string[] permissions)
+    protected static void Login(string permissions = "") =>
+        Thread.CurrentPrincipal = new IdentityUser { UserName = "test", Permissions = permissions.Split(' ') }.CreatePrincipal();
+
+    protected async Task<EwcClientDto> CreateClientAsync(string deviceNo, int index = 0, Guid? messageCenterGroupId = null)
     {
-        Thread.CurrentPrincipal = new IdentityUser { Id = Guid.NewGuid(), UserName = "test", Permissions = permissions }.CreatePrincipal();
+        var alert = await Alerts.CreateAsync(
+            new CreateUpdateEwcClientAlertDto { Name = "Alert " + deviceNo, Pm10Alert1 = 80, Pm10Alert2 = 150, Pm10Alert3 = 250 });
+        return await Clients.CreateAsync(new CreateUpdateEwcClientDto
+        {
+            DeviceNo = deviceNo, Name = "Client " + deviceNo, Index = index, AlertId = alert.Id, MessageCenterGroupId = messageCenterGroupId
+        });
     }
+
+    protected Task<EwcCurrentRecordDto> PostAsync(string deviceNo, double pm10, DateTime? clientTime = null) =>
+        Get<IEwcCurrentRecordAppService>().CreateUpdateAsync(
+            new CreateUpdateEwcCurrentRecordDto { DeviceNo = deviceNo, Pm10 = pm10, ClientTime = clientTime ?? DateTime.Now });
 }

@@ -27,7 +27,7 @@ public class EwcDataRepository : IEwcDataRepository, ITransientDependency
     public Task<long> CountAsync(Guid clientId, EwcDataQueryInput query) => GetQuery(clientId, query).LongCountAsync();
 
     public Task<List<EwcData>> GetPagedListAsync(Guid clientId, EwcDataQueryInput query, int skipCount, int maxResultCount, string sorting) =>
-        GetQuery(clientId, query).OrderBy(string.IsNullOrWhiteSpace(sorting) ? nameof(EwcData.ClientTime) + " desc" : sorting)
+        GetQuery(clientId, query).OrderBy(string.IsNullOrWhiteSpace(sorting) ? "ClientTime desc" : sorting)
             .PageBy(skipCount, maxResultCount).ToListAsync();
 
     private IQueryable<EwcData> GetQuery(Guid clientId, EwcDataQueryInput query) =>

@@ -21,11 +21,9 @@ public class EwcDbContext : AbpDbContext<EwcDbContext>
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
-        // Records and current records share the reading's members but are tables of their own.
         modelBuilder.Entity<EwcRecord>().HasBaseType((System.Type)null);
         modelBuilder.Entity<EwcCurrentRecord>().HasBaseType((System.Type)null);
         modelBuilder.Entity<EwcData>().Property<System.Guid>("ClientId");
-        modelBuilder.Entity<EwcData>().HasIndex("ClientId", nameof(EwcData.ClientTime));
         base.OnModelCreating(modelBuilder);
     }
 }
