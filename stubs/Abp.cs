@@ -790,7 +790,6 @@ namespace Microsoft.AspNetCore.Builder
             }
             catch (Exception exception)
             {
-                exception = exception is TargetInvocationException { InnerException: not null } ? exception.InnerException : exception;
                 http.Response.StatusCode = exception switch
                 {
                     UserFriendlyException => StatusCodes.Status403Forbidden,

@@ -32,8 +32,7 @@ public class ClientTests : EwcTestBase
         Login(AllPermissions);
         var second = await CreateClientAsync("D2", 2);
         var first = await CreateClientAsync("D1", 1);
-        var error = await Assert.ThrowsAsync<UserFriendlyException>(() => Clients.CreateAsync(new CreateUpdateEwcClientDto { DeviceNo = "D1" }));
-        Assert.Equal("设备号【D1】已被使用，无法添加！", error.Message);
+        Assert.Equal("设备号【D1】已被使用，无法添加！", (await Assert.ThrowsAsync<UserFriendlyException>(() => Clients.CreateAsync(new CreateUpdateEwcClientDto { DeviceNo = "D1" }))).Message);
         await Assert.ThrowsAsync<UserFriendlyException>(() => Clients.UpdateAsync(second.Id, new CreateUpdateEwcClientDto { DeviceNo = "D1" }));
         await Clients.UpdateAsync(second.Id, new CreateUpdateEwcClientDto { DeviceNo = "D2", Name = "Renamed", AlertId = second.AlertId, Index = 2 });
         Assert.Equal("Renamed", (await Clients.GetAsync(second.Id)).Name);

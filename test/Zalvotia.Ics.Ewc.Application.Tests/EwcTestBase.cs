@@ -49,7 +49,7 @@ public abstract class EwcTestBase : IAsyncLifetime
         + "Ewc.EwcClientAlert.Create Ewc.EwcClientAlert.Update Ewc.EwcClientAlert.Delete Ewc.EwcRecordAlert Ewc.EwcRecordAlert.ViewAlert";
     private readonly SqliteConnection _connection = new($"Data Source=ewc{Guid.NewGuid():N};Mode=Memory;Cache=Shared");
     private IAbpApplicationWithInternalServiceProvider _application;
-    private IServiceScope _scope;
+    private readonly List<IServiceScope> _scopes = new();
 
     public async Task InitializeAsync()
     {
@@ -63,18 +63,22 @@ public abstract class EwcTestBase : IAsyncLifetime
         }).Build();
         _application = await AbpApplicationFactory.CreateAsync<EwcApplicationTestModule>(o => o.Services.ReplaceConfiguration(configuration));
         await _application.InitializeAsync();
-        _scope = _application.ServiceProvider.CreateScope();
     }
 
     public async Task DisposeAsync()
     {
-        _scope.Dispose();
+        _scopes.ForEach(scope => scope.Dispose());
         await _application.ShutdownAsync();
         _application.Dispose();
         _connection.Dispose();
     }
 
-    protected T Get<T>() => _scope.ServiceProvider.GetRequiredService<T>();
+    // Each call resolves in a scope of its own, as each request to the host does.
+    protected T Get<T>()
+    {
+        _scopes.Add(_application.ServiceProvider.CreateScope());
+        return _scopes[^1].ServiceProvider.GetRequiredService<T>();
+    }
 
     protected PublishedEvents Events => Get<PublishedEvents>();
     protected IEwcClientAppService Clients => Get<IEwcClientAppService>();
