@@ -454,6 +454,7 @@ namespace Volo.Abp.Caching
     public interface IDistributedCache<TCacheItem, TCacheKey> where TCacheItem : class
     {
         Task<TCacheItem> GetAsync(TCacheKey key);
+        Task<TCacheItem> GetOrAddAsync(TCacheKey key, Func<Task<TCacheItem>> factory);
         Task SetAsync(TCacheKey key, TCacheItem value);
         Task RemoveAsync(TCacheKey key);
     }
@@ -463,6 +464,16 @@ namespace Volo.Abp.Caching
         private readonly ConcurrentDictionary<string, TCacheItem> _items = new();
 
         public Task<TCacheItem> GetAsync(TCacheKey key) => Task.FromResult(_items.GetValueOrDefault($"{key}"));
+
+        public async Task<TCacheItem> GetOrAddAsync(TCacheKey key, Func<Task<TCacheItem>> factory)
+        {
+            var item = await GetAsync(key);
+            if (item == null && (item = await factory()) != null)
+            {
+                await SetAsync(key, item);
+            }
+            return item;
+        }
 
         public Task SetAsync(TCacheKey key, TCacheItem value)
         {

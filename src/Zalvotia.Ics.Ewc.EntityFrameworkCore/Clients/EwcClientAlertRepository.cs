@@ -16,19 +16,7 @@ public class EwcClientAlertRepository : EfCoreRepository<EwcDbContext, EwcClient
         _cache = cache;
     }
 
-    public async Task<EwcClientAlert> GetCacheAsync(Guid id)
-    {
-        var alert = await _cache.GetAsync(id);
-        if (alert == null)
-        {
-            alert = await DbSet.FirstOrDefaultAsync(x => x.Id == id);
-            if (alert != null)
-            {
-                await _cache.SetAsync(id, alert);
-            }
-        }
-        return alert;
-    }
+    public Task<EwcClientAlert> GetCacheAsync(Guid id) => _cache.GetOrAddAsync(id, () => DbSet.FirstOrDefaultAsync(x => x.Id == id));
 
     public override async Task<EwcClientAlert> UpdateAsync(EwcClientAlert entity)
     {

@@ -30,22 +30,13 @@ public class EwcClientRepository : EfCoreRepository<EwcDbContext, EwcClient, Gui
         }
     }
 
-    public async Task<EwcClient> GetCacheAsync(string deviceNo)
+    public Task<EwcClient> GetCacheAsync(string deviceNo) => _cache.GetOrAddAsync(deviceNo, async () =>
     {
-        var client = await _cache.GetAsync(deviceNo);
-        if (client == null)
+        using (_dataFilter.Disable<IMultiTenant>())
         {
-            using (_dataFilter.Disable<IMultiTenant>())
-            {
-                client = await DbSet.FirstOrDefaultAsync(x => x.DeviceNo == deviceNo);
-            }
-            if (client != null)
-            {
-                await _cache.SetAsync(deviceNo, client);
-            }
+            return await DbSet.FirstOrDefaultAsync(x => x.DeviceNo == deviceNo);
         }
-        return client;
-    }
+    });
 
     public override async Task<EwcClient> UpdateAsync(EwcClient entity)
     {
