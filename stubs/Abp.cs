@@ -1,5 +1,4 @@
-// Stand-in for the parts of ABP that are not served here, from application services to conventional controllers,
-// and for the sign-in and identity services: users come from configuration ("Users").
+// Stand-in for the parts of ABP not served here and for the sign-in and identity services (users from configuration).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -352,7 +351,6 @@ namespace Volo.Abp.Domain.Repositories
 
 namespace Volo.Abp.EntityFrameworkCore
 {
-    // Filters multi-tenant entities by the current tenant and publishes the distributed entity events after a save.
     public abstract class AbpDbContext<TDbContext> : DbContext where TDbContext : DbContext
     {
         protected AbpDbContext(DbContextOptions<TDbContext> options) : base(options)
@@ -542,7 +540,6 @@ namespace Volo.Abp.EventBus.Distributed
 
 namespace Volo.Abp.Localization
 {
-    // Texts come from the embedded JSON file Localization/{resource name without "Resource"}/*.json of the resource's assembly.
     public class JsonStringLocalizerFactory : IStringLocalizerFactory
     {
         private readonly ConcurrentDictionary<Type, IStringLocalizer> _localizers = new();
@@ -587,7 +584,6 @@ namespace Volo.Abp.Authorization
         }
     }
 
-    // A permission is a policy that the user meets by holding a claim of that name.
     public class PermissionPolicyProvider : IAuthorizationPolicyProvider
     {
         public const string PermissionClaimType = "Permission";
@@ -662,7 +658,6 @@ namespace Volo.Abp.AutoMapper
                 var configuration = new MapperConfiguration(cfg =>
                 {
                     options.Maps.ForEach(map => cfg.AddMaps(map.Assembly));
-                    // Id and the other server-set members keep non-public setters: they are never mapped onto.
                     cfg.Internal().ForAllMaps((typeMap, map) =>
                     {
                         foreach (var property in typeMap.DestinationType.GetProperties().Where(p => p.SetMethod is { IsPublic: false }))
@@ -698,7 +693,7 @@ namespace Volo.Abp.Identity
 
     public interface IIdentityUserRepository
     {
-        Task<IdentityUser> GetAsync(Guid id);
+        Task<IdentityUser> FindAsync(Guid id);
         Task<List<IdentityUser>> GetListAsync();
     }
 
@@ -714,8 +709,7 @@ namespace Volo.Abp.Identity
         public Task<List<IdentityUser>> GetListAsync() =>
             Task.FromResult(_configuration.GetSection("Users").Get<List<IdentityUser>>() ?? new List<IdentityUser>());
 
-        public async Task<IdentityUser> GetAsync(Guid id) =>
-            (await GetListAsync()).FirstOrDefault(u => u.Id == id) ?? throw new EntityNotFoundException(typeof(IdentityUser), id);
+        public async Task<IdentityUser> FindAsync(Guid id) => (await GetListAsync()).FirstOrDefault(u => u.Id == id);
     }
 }
 

@@ -98,6 +98,8 @@ public class ClientTests : EwcTestBase
         }
         Login();
         await Assert.ThrowsAsync<AbpAuthorizationException>(() => Alerts.GetAsync(client.AlertId));
+        await Assert.ThrowsAsync<AbpAuthorizationException>(Alerts.GetAllListAsync);
+        await Assert.ThrowsAsync<AbpAuthorizationException>(Clients.GetAllListAsync);
     }
 }
 
@@ -119,10 +121,10 @@ public class RecordTests : EwcTestBase
             client = await CreateClientAsync("D1");
             await Clients.UpdateAsync(client.Id, new CreateUpdateEwcClientDto { DeviceNo = "D1", Name = "Client D1", WeatherAreaId = areaId });
         }
-        await Get<IDistributedCache<WeatherNowRecordDto, Guid>>().SetAsync(areaId, new WeatherNowRecordDto { WindSpeed = 3.5, WindScale = 2, Wind360 = 90 });
+        await Get<IDistributedCache<WeatherNowRecordDto, Guid>>().SetAsync(areaId, new WeatherNowRecordDto { WindSpeed = 3.5, WindScale = 2, Wind360 = 315 });
         var first = await PostAsync("D1", 50, DateTime.Today.AddHours(1));
         var second = await PostAsync("D1", 60, DateTime.Today.AddHours(2));
-        Assert.Equal((first.Id, 60.0, 3.5, 2.0, 2), (second.Id, second.Pm10, second.WindSpeed, second.WindLevel, second.WindDirection));
+        Assert.Equal((first.Id, 60.0, 3.5, 2.0, 7), (second.Id, second.Pm10, second.WindSpeed, second.WindLevel, second.WindDirection));
         Assert.True(((DeviceHealthCheckService)Get<IDeviceHealthCheckService>()).RecordTimes.ContainsKey(("Ewc", "D1")));
         Assert.Equal(60, (await Current.GetByTenantIdAsync("D1", tenantId)).Pm10);
 
@@ -219,18 +221,25 @@ public class RecordTests : EwcTestBase
         var info = await Get<IMessageNumberAppServiceContributor>().GetInfoAsync();
         Assert.Equal(("Ewc", "扬尘监测", 1), (info.Key, info.Name, info.Count));
 
+        await alerts.SetClose(alert.Id, true, Guid.NewGuid(), DateTime.Now, "");
+        Assert.Null((await alerts.GetAsync(alert.Id)).CloserName);
         await alerts.SetClose(alert.Id, true, CloserId, DateTime.Now, "done");
         Assert.Equal("Closer", (await alerts.GetAsync(alert.Id)).CloserName);
         Assert.Empty((await alerts.GetListAsync(new EwcRecordAlertPagedAndSortedResultRequestDto { DeviceNo = "D1", IsClosed = false })).Items);
-        Assert.Equal("Closer", Assert.Single(await alerts.GetReportListAsync(new EwcRecordAlertRequestDto { DeviceNo = "D1" })).CloserName);
+        var report = new EwcRecordAlertRequestDto { DeviceNo = "D1" };
+        Assert.Equal("Closer", Assert.Single(await alerts.GetReportListAsync(report)).CloserName);
         Assert.Equal(1, await alerts.GetAlertCountAsync());
 
         Login(AllPermissions.Replace(" Ewc.EwcRecordAlert.ViewAlert", ""));
         Assert.Empty((await alerts.GetListAsync(new EwcRecordAlertPagedAndSortedResultRequestDto { DeviceNo = "D1" })).Items);
         Assert.Equal(0, (await Get<IMessageNumberAppServiceContributor>().GetInfoAsync()).Count);
+        Assert.Empty(await alerts.GetReportListAsync(report));
         Login("Ewc.Default");
         await Assert.ThrowsAsync<AbpAuthorizationException>(() => alerts.GetAsync(alert.Id));
+        await Assert.ThrowsAsync<AbpAuthorizationException>(() => alerts.GetReportListAsync(report));
+        await Assert.ThrowsAsync<AbpAuthorizationException>(() => alerts.SetClose(alert.Id, false, CloserId, DateTime.Now, ""));
         Login();
+        await Assert.ThrowsAsync<AbpAuthorizationException>(Current.GetAllListAsync);
         Assert.Null(await Get<IMessageNumberContributor>().GetInfoAsync());
         Assert.Null(await Get<IMessageNumberAppServiceContributor>().GetInfoAsync());
     }

@@ -41,6 +41,7 @@ namespace Zalvotia.Ics.Ewc.Clients
         /// </summary>
         public virtual async Task<List<EwcClientAlertDto>> GetAllListAsync()
         {
+            await CheckGetListPolicyAsync();
             var list = await _repository.GetListAsync();
             return await MapToGetListOutputDtosAsync(list);
         }

@@ -92,6 +92,7 @@ public class EwcClientAppService : CrudAppService<
 
     public virtual async Task<List<EwcClientDto>> GetAllListAsync()
     {
+        await CheckGetListPolicyAsync();
         var list = await _repository.GetListAsync();
         list = list.OrderBy(x => x.Index).ToList();
         return await MapToGetListOutputDtosAsync(list);

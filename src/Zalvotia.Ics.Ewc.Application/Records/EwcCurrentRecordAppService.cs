@@ -61,6 +61,7 @@ public class EwcCurrentRecordAppService : ReadOnlyAppService<EwcCurrentRecord, E
 
     public virtual async Task<List<EwcCurrentRecordDto>> GetAllListAsync()
     {
+        await CheckGetListPolicyAsync();
         var clients = await _clientRepository.GetListAsync();
         var deviceNos = clients.Select(item => item.DeviceNo).ToArray();
 
@@ -93,7 +94,7 @@ public class EwcCurrentRecordAppService : ReadOnlyAppService<EwcCurrentRecord, E
             {
                 input.WindSpeed = weatherNow.WindSpeed;
                 input.WindLevel = weatherNow.WindScale;
-                input.WindDirection = Convert.ToInt32((weatherNow.Wind360 + 22.5) / 45) % 7;
+                input.WindDirection = Convert.ToInt32(weatherNow.Wind360 / 45) % 8;
             }
         }
 

@@ -35,7 +35,7 @@ namespace Zalvotia.Ics.Ewc.Records
             if (dto.Closer != Guid.Empty)
             {
                 //获取用户
-                var user = await _userRepository.GetAsync(dto.Closer);
+                var user = await _userRepository.FindAsync(dto.Closer);
                 if (user != null)
                 {
                     dto.CloserName = user.Name;
@@ -80,13 +80,6 @@ namespace Zalvotia.Ics.Ewc.Records
         {
             var query = await _repository.GetQueryableAsync();
 
-            //如果没有查看警情数据的权限,就只显示2000年以前的数据
-            if (!string.IsNullOrEmpty("Ewc.EwcRecordAlert.ViewAlert")
-             && !await AuthorizationService.IsGrantedAsync("Ewc.EwcRecordAlert.ViewAlert"))
-            {
-                query = query.Where(x => x.BeginTime < new DateTime(2000, 1, 1));
-            }
-
             query = await GetBaseFilteredQueryAsync(query, input);
 
             return query;
@@ -96,6 +89,7 @@ namespace Zalvotia.Ics.Ewc.Records
         public virtual async Task SetClose(Guid id, bool IsClosed,
             Guid closer, DateTime closeTime, string closeContent)
         {
+            await CheckPolicyAsync(GetPolicyName);
             var record = await _repository.GetAsync(id);
             record.IsClosed = IsClosed;
             record.Closer = closer;
@@ -108,6 +102,13 @@ namespace Zalvotia.Ics.Ewc.Records
         {
             var clients = await _clientRepository.GetListAsync();
             var deviceNos = clients.Select(client => client.DeviceNo).ToArray();
+
+            //如果没有查看警情数据的权限,就只显示2000年以前的数据
+            if (!string.IsNullOrEmpty("Ewc.EwcRecordAlert.ViewAlert")
+             && !await AuthorizationService.IsGrantedAsync("Ewc.EwcRecordAlert.ViewAlert"))
+            {
+                query = query.Where(x => x.BeginTime < new DateTime(2000, 1, 1));
+            }
 
             query = query.WhereIf(input.BeginDate.HasValue, x => x.BeginTime >= input.BeginDate)
                 .WhereIf(input.IsClosed.HasValue, x => x.IsClosed == input.IsClosed)
@@ -126,6 +127,7 @@ namespace Zalvotia.Ics.Ewc.Records
         }
         public virtual async Task<List<EwcRecordAlertDto>> GetReportListAsync(EwcRecordAlertRequestDto input)
         {
+            await CheckGetListPolicyAsync();
             var query = await _repository.GetQueryableAsync();
             query = await GetBaseFilteredQueryAsync(query, input);
             var entities = query.ToList();
