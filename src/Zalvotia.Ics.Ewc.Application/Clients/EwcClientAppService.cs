@@ -62,8 +62,8 @@ public class EwcClientAppService : CrudAppService<
 
     private async Task CheckDeviceNoAsync(Guid id, string deviceNo)
     {
-        bool exists = await _repository.CheckDeviceNoAsync(id, deviceNo);
-        if (!exists)
+        bool unused = await _repository.CheckDeviceNoAsync(id, deviceNo);
+        if (!unused)
         {
             throw new UserFriendlyException($"设备号【{deviceNo}】已被使用，无法添加！");
         }

@@ -8,7 +8,6 @@ using Volo.Abp.AutoMapper;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.Domain.Entities;
 using Volo.Abp.Domain.Repositories;
-using Authorization = Microsoft.AspNetCore.Authorization.IAuthorizationService;
 
 namespace Zalvotia.Ics.Ewc.MessageNumber
 {
@@ -17,7 +16,7 @@ namespace Zalvotia.Ics.Ewc.MessageNumber
     /// </summary>
     public class EwcMessageNumberContributor : IMessageNumberContributor, ITransientDependency
     {
-        private readonly Authorization AuthorizationService;
+        private readonly IAuthorizationService AuthorizationService;
         private readonly IEwcRecordAlertRepository _repository;
         private readonly IEwcClientRepository _clientRepository;
 
@@ -25,7 +24,7 @@ namespace Zalvotia.Ics.Ewc.MessageNumber
         /// 构造
         /// </summary>
         /// <param name="authorizationService"></param>
-        public EwcMessageNumberContributor(Authorization authorizationService, IEwcRecordAlertRepository repository, IEwcClientRepository clientRepository)
+        public EwcMessageNumberContributor(IAuthorizationService authorizationService, IEwcRecordAlertRepository repository, IEwcClientRepository clientRepository)
         {
             AuthorizationService = authorizationService;
             _repository = repository;

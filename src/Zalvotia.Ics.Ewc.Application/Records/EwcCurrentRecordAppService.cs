@@ -32,7 +32,7 @@ public class EwcCurrentRecordAppService : ReadOnlyAppService<EwcCurrentRecord, E
     private readonly IDeviceHealthCheckService _deviceHealthCheckService;
     private readonly IEwcDataRepository _dataRepository;
 
-    private readonly IDistributedCache<WeatherNowRecordDto, Guid> _weaterNowRecordCache;
+    private readonly IDistributedCache<WeatherNowRecordDto, Guid> _weatherNowRecordCache;
     private readonly IDistributedEventBus _distributedEventBus;
     private readonly IJsonSerializer JsonSerializer;
     public EwcCurrentRecordAppService(
@@ -42,7 +42,7 @@ public class EwcCurrentRecordAppService : ReadOnlyAppService<EwcCurrentRecord, E
         IEwcClientAlertRepository ewcClientAlertRepository,
         IDeviceHealthCheckService deviceHealthCheckService,
         IEwcDataRepository dataRepository,
-        IDistributedCache<WeatherNowRecordDto, Guid> weaterNowRecordCache,
+        IDistributedCache<WeatherNowRecordDto, Guid> weatherNowRecordCache,
         IDistributedEventBus distributedEventBus,
         IJsonSerializer jsonSerializer) : base(repository)
     {
@@ -53,7 +53,7 @@ public class EwcCurrentRecordAppService : ReadOnlyAppService<EwcCurrentRecord, E
         _ewcClientAlertRepository = ewcClientAlertRepository;
         _deviceHealthCheckService = deviceHealthCheckService;
         _dataRepository = dataRepository;
-        _weaterNowRecordCache = weaterNowRecordCache;
+        _weatherNowRecordCache = weatherNowRecordCache;
         _distributedEventBus = distributedEventBus;
         JsonSerializer = jsonSerializer;
         LocalizationResource = typeof(EwcResource);
@@ -89,7 +89,7 @@ public class EwcCurrentRecordAppService : ReadOnlyAppService<EwcCurrentRecord, E
 
         if (client.WeatherAreaId != null)
         {
-            var weatherNow = await _weaterNowRecordCache.GetAsync(client.WeatherAreaId.Value);
+            var weatherNow = await _weatherNowRecordCache.GetAsync(client.WeatherAreaId.Value);
             if (weatherNow != null)
             {
                 input.WindSpeed = weatherNow.WindSpeed;
