@@ -72,7 +72,7 @@ public class EwcClientAppService : CrudAppService<
     protected override async Task<List<EwcClientDto>> MapToGetListOutputDtosAsync(List<EwcClient> entities)
     {
         var alertList = await _clientAlertAppService.GetAllListAsync();
-        var dtos = (await base.MapToGetListOutputDtosAsync(entities));
+        var dtos = await base.MapToGetListOutputDtosAsync(entities);
         dtos.ForEach(dto =>
         {
             var alert = alertList.FirstOrDefault(x => x.Id == dto.AlertId);

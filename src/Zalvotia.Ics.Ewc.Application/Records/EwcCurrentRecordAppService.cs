@@ -287,7 +287,7 @@ public class EwcCurrentRecordAppService : ReadOnlyAppService<EwcCurrentRecord, E
                     DeviceNo = client.DeviceNo,
                     NodeType = nodeType,
                     BeginTime = DateTime.Now.AddSeconds(-30),
-                    AlertSecond = Convert.ToInt32(TimeSpan.FromSeconds(60).TotalSeconds),
+                    AlertSecond = 60,
                     MaxAlertValue = alertValue,
                     MaxAlertLevel = alertLevel,
                     IsEnd = false,
@@ -326,7 +326,7 @@ public class EwcCurrentRecordAppService : ReadOnlyAppService<EwcCurrentRecord, E
 
     public virtual async Task<EwcCurrentRecordDto> GetByTenantIdAsync(string deviceNo, Guid? tenantId)
     {
-        using var t = CurrentTenant.Change(tenantId);
+        using (CurrentTenant.Change(tenantId))
         {
             return await GetByDeviceNoAsync(deviceNo);
         }

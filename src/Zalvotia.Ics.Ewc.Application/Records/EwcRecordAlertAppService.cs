@@ -104,8 +104,7 @@ namespace Zalvotia.Ics.Ewc.Records
             var deviceNos = clients.Select(client => client.DeviceNo).ToArray();
 
             //如果没有查看警情数据的权限,就只显示2000年以前的数据
-            if (!string.IsNullOrEmpty("Ewc.EwcRecordAlert.ViewAlert")
-             && !await AuthorizationService.IsGrantedAsync("Ewc.EwcRecordAlert.ViewAlert"))
+            if (!await AuthorizationService.IsGrantedAsync("Ewc.EwcRecordAlert.ViewAlert"))
             {
                 query = query.Where(x => x.BeginTime < new DateTime(2000, 1, 1));
             }
@@ -117,7 +116,7 @@ namespace Zalvotia.Ics.Ewc.Records
                 .WhereIf(input.EndTime.HasValue, x => x.BeginTime <= input.EndTime);
             if (!string.IsNullOrEmpty(input.DeviceNo))
             {
-                query = query.WhereIf(!string.IsNullOrEmpty(input.DeviceNo), x => x.DeviceNo == input.DeviceNo);
+                query = query.Where(x => x.DeviceNo == input.DeviceNo);
             }
             else
             {
